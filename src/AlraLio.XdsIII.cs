@@ -580,4 +580,12 @@ public sealed class FrameworkEvent : EventByteData {
   /// <summary>This specified the framework event id for raw receive translations that are broadcast back through the callback containers and is a raw data version of all data moving through the sockets</summary>
   public const int ID_FRAMEWORK_RAW_RECEIVE = 13;
 }
+
+/// <summary>This event carries the bytes of a message received from the instrument.</summary>
+public sealed class MessageReceivedEvent : EventByteData {
+}
+
+/// <summary>This event carries a user event raised through the driver, with its bytes.</summary>
+public sealed class UserEvent : EventByteData {
+}
 }
