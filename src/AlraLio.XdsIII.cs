@@ -202,7 +202,7 @@ public class EventManager {
   private static EventManager _instance;
 
   /// <summary>Name of the unmanaged DLL to reference as a P/Invoke.</summary>
-  private const string s_strDllName = "xdsiii";
+  private const string s_strDllName = "XdsIII";
   /// <summary>
   /// Each of these four chains starts as null and stays null until a listener is added. The
   /// Broadcast methods check for null before invoking.
