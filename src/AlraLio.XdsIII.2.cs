@@ -340,10 +340,8 @@ namespace AlraLio.XdsIII
                 /* will be ignored.                                   */
                 /*----------------------------------------------------*/
                 m_lConnection = CreateUSBConnectionEx(uiDeviceId, strSerialNumber, eProtocol, strPluginName, ref iReturnCode);
-                // Only a zero handle with a zero return code counts as failure; a zero handle with
-                // a non-zero code still returns true and builds an event manager on handle zero,
-                // so callers should check both the result and iReturnCode.
-                if (m_lConnection == 0L && iReturnCode == 0)
+                // A zero handle is a failure; the driver's reason reaches the caller in iReturnCode.
+                if (m_lConnection == 0L)
                 {
                     return false;
                 }
@@ -364,9 +362,8 @@ namespace AlraLio.XdsIII
                 /* will be ignored.                                   */
                 /*----------------------------------------------------*/
                 m_lConnection = CreateEthernetConnectionEx(strIPAddress, uiTCPPort, eProtocol, strPluginName, ref iReturnCode);
-                // Same success rule as the USB variant: failure only when the handle and the
-                // return code are both zero.
-                if (m_lConnection == 0L && iReturnCode == 0)
+                // Same success rule as the USB variant: a zero handle is a failure.
+                if (m_lConnection == 0L)
                 {
                     return false;
                 }
@@ -404,9 +401,8 @@ namespace AlraLio.XdsIII
                 /*----------------------------------------------------*/
                 m_lConnection = 0L;
                 m_lConnection = CreateSerialConnectionEx(strPort, uiBaudRate, eParity, uiBits, eStopBits, bUseCTS, eProtocol, strPluginName, ref iReturnCode);
-                // Same success rule as the USB variant: failure only when the handle and the
-                // return code are both zero.
-                if (m_lConnection == 0L && iReturnCode == 0)
+                // Same success rule as the USB variant: a zero handle is a failure.
+                if (m_lConnection == 0L)
                 {
                     return false;
                 }

@@ -39,6 +39,18 @@ public class InstrumentConnectionTests
     }
 
     [Fact]
+    public void RefusedExCreateReturnsFalseWithReturnCode()
+    {
+        int iReturnCode = 0;
+        using var conn = new InstrumentConnection();
+        Assert.False(conn.CreateXdsUSBConnectionEx(1, "", EProtocol.PROTOCOL_ICP, "", ref iReturnCode));
+        Assert.NotEqual(0, iReturnCode);
+        Assert.Equal(0L, conn.GetConnectionHandle());
+        Assert.True(conn.CreateXdsUSBConnectionEx(1, "SN-1", EProtocol.PROTOCOL_ICP, "", ref iReturnCode));
+        Assert.Equal(0, iReturnCode);
+    }
+
+    [Fact]
     public void ReconnectNeedsACreatedHandle()
     {
         using var conn = new InstrumentConnection();
