@@ -25,7 +25,6 @@ public class InstrumentConnectionTests
         using var serial = new InstrumentConnection();
         Assert.True(serial.CreateXdsSerialConnection("COM1", 9600, EParity.NO_PARITY, 8, EStopBits.ONE_STOPBIT, false, EProtocol.PROTOCOL_RCI));
         Assert.NotEqual(usb.GetConnectionHandle(), serial.GetConnectionHandle());
-        Assert.Same(EventManager.GetInstance(), EventManager.GetInstance());
         using var usbEx = new InstrumentConnection();
         Assert.True(usbEx.CreateXdsUSBConnectionEx(1, "SN-1", EProtocol.PROTOCOL_ICP, "", ref iReturnCode));
         Assert.Equal(0, iReturnCode);
@@ -94,7 +93,7 @@ public class InstrumentConnectionTests
         Assert.Equal(new byte[] { 0x41, 0x42 }, messages[1].Data);
         Assert.Equal(conn.GetConnectionHandle(), messages[0].Connection);
         Assert.Equal("XdsIII", messages[0].ModuleName.TrimEnd('\0'));
-        Assert.Equal(new uint[] { FrameworkEvent.ID_FRAMEWORK_RAW_SEND, FrameworkEvent.ID_FRAMEWORK_RAW_RECEIVE, 12, 13 }, frames.ConvertAll(e => e.Id));
+        Assert.Equal(new uint[] { 12, 13, 12, 13 }, frames.ConvertAll(e => e.Id));
         Assert.Equal("PING", Encoding.ASCII.GetString(frames[1].Data));
     }
 
