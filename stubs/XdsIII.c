@@ -208,13 +208,18 @@ int64_t CreateEthernetConnectionEx(const char *strIPAddress, uint32_t uiPort, in
     return NewConnectionEx(strIPAddress, piReturnCode);
 }
 
-static unsigned char Reconnect(int64_t lHandle, const char *strTarget)
+static unsigned char SetConnected(int64_t lHandle, int bConnected)
 {
     Connection *pConn = Find(lHandle);
-    if (pConn == NULL || strTarget == NULL || strTarget[0] == '\0')
+    if (pConn == NULL)
         return 0;
-    pConn->bConnected = 1;
+    pConn->bConnected = bConnected;
     return 1;
+}
+
+static unsigned char Reconnect(int64_t lHandle, const char *strTarget)
+{
+    return strTarget != NULL && strTarget[0] != '\0' && SetConnected(lHandle, 1);
 }
 
 unsigned char ReconnectSerial(int64_t lHandle, const char *strPort, uint32_t uiBaudRate, int eParity, uint32_t uiBits, int eStopBits, int bUseCTS, int eProtocol)
@@ -237,15 +242,6 @@ void DestroyConnection(int64_t lHandle)
     Connection *pConn = Find(lHandle);
     if (pConn != NULL)
         memset(pConn, 0, sizeof(*pConn));
-}
-
-static unsigned char SetConnected(int64_t lHandle, int bConnected)
-{
-    Connection *pConn = Find(lHandle);
-    if (pConn == NULL)
-        return 0;
-    pConn->bConnected = bConnected;
-    return 1;
 }
 
 unsigned char Connect(int64_t lHandle)
