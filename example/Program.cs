@@ -42,7 +42,11 @@ namespace AlraLio.XdsIII.Example
                 uint uiId = 0, uiSubClass = 0;
                 Console.WriteLine("GetLastError: {0}, id {1}, subclass {2}", connection.GetLastError(ref uiId, ref uiSubClass), uiId, uiSubClass);
                 Console.WriteLine("InvalidSheetLengthReceived: {0}, MeasurementAbortedReceived: {1}", EventManager.InvalidSheetLengthReceived, EventManager.MeasurementAbortedReceived);
-                EventManager.GetInstance().BroadcastInvalidSheetLengthErrorForRealsThisTime();
+                // With no 1011 error held, the broadcast would hand the listeners null.
+                if (EventManager.InvalidSheetLengthReceived)
+                {
+                    EventManager.GetInstance().BroadcastInvalidSheetLengthErrorForRealsThisTime();
+                }
                 Console.WriteLine("Error 1011: {0}", ResourceBundleXDSIIIErrors.GetResourceBundleXDSIIIErrors().GetString("1011"));
             }
             return 0;
