@@ -515,10 +515,9 @@ namespace AlraLio.XdsIII
         {
             if (m_lConnection != 0L)
             {
-                // Strings are encoded as UTF-7 before sending, so plain ASCII letters and digits
-                // pass through as single bytes, while characters outside UTF-7's direct set become
-                // a base64 sequence of several bytes.
-                byte[] bSendBuffer = System.Text.Encoding.UTF7.GetBytes(strSendBuffer);
+                // Strings are encoded as ASCII before sending, one byte per character, so a '+'
+                // reaches the instrument as it was written.
+                byte[] bSendBuffer = System.Text.Encoding.ASCII.GetBytes(strSendBuffer);
                 return SendAsync(m_lConnection, bSendBuffer, (uint)bSendBuffer.Length, byDeviceID, eIcpMessageType);
             }
 
@@ -535,7 +534,7 @@ namespace AlraLio.XdsIII
         {
             if (m_lConnection != 0L)
             {
-                byte[] bSendBuffer = System.Text.Encoding.UTF7.GetBytes(strSendBuffer);
+                byte[] bSendBuffer = System.Text.Encoding.ASCII.GetBytes(strSendBuffer);
                 return SendAsync(m_lConnection, bSendBuffer, (uint)bSendBuffer.Length, 0x00, EIcpMessageType.XDS_COMMAND);
             }
 
@@ -582,7 +581,7 @@ namespace AlraLio.XdsIII
         {
             if (m_lConnection != 0L)
             {
-                byte[] bSendBuffer = System.Text.Encoding.UTF7.GetBytes(strSendBuffer);
+                byte[] bSendBuffer = System.Text.Encoding.ASCII.GetBytes(strSendBuffer);
                 bool retValue = false;
 
                 // The whole receive buffer length is offered to the native side; the actual reply
@@ -609,7 +608,7 @@ namespace AlraLio.XdsIII
         {
             if (m_lConnection != 0L)
             {
-                byte[] bSendBuffer = System.Text.Encoding.UTF7.GetBytes(strSendBuffer);
+                byte[] bSendBuffer = System.Text.Encoding.ASCII.GetBytes(strSendBuffer);
                 bool retValue = false;
 
                 // Delegates to the byte-array overload with device 0x00 and XDS_COMMAND, so the

@@ -81,9 +81,8 @@ public class Event : System.ICloneable {
 
   /// <summary>This is a convienence function that ignores the data portion and output the          major parts of the event, to be overloaded with more information in derived classes    </summary>
   public override string ToString() {
-    // Id and SubClass are concatenated with no separator, so Connection 7, Id 3 and SubClass 1 on
-    // an ErrorEvent give "ErrorEvent 7:31", the same text as Id 31 with SubClass 0.
-    return string.Concat(new object[] { GetType().Name, " ", m_lConnection, ":", m_uiId, m_uiSubClass });
+    // Connection 7, Id 3 and SubClass 1 on an ErrorEvent give "ErrorEvent 7:3:1".
+    return string.Concat(new object[] { GetType().Name, " ", m_lConnection, ":", m_uiId, ":", m_uiSubClass });
   }
 
   /// <summary>This is the message version.   To add a new version, go to the <see cref="M:AlraLio.XdsIII.MessageContainerBase.ConstructChecksum" /> function and follow the procedure</summary>
@@ -387,36 +386,40 @@ public class EventManager {
   /// <summary>Invokes the callbacks for all ErrorDelegates that have been registered.</summary>
   public void BroadcastErrorEvent(ErrorEvent errorEvent) {
     // Invoking a null chain would throw, so an event with no subscribers is simply dropped.
-    if (m_errorDelegateChain == null) {
+    ErrorDelegate errorDelegateChain = m_errorDelegateChain;
+    if (errorDelegateChain == null) {
       return;
     }
     // Handlers run in the order they were added. If one handler throws, the remaining handlers are
     // skipped and the exception leaves this method.
-    m_errorDelegateChain.Invoke(errorEvent);
+    errorDelegateChain.Invoke(errorEvent);
   }
 
   /// <summary>Invokes the callbacks for all FrameworkDelegates that have been registered.</summary>
   public void BroadcastFrameworkEvent(FrameworkEvent frameworkEvent) {
-    if (m_frameworkDelegateChain == null) {
+    FrameworkDelegate frameworkDelegateChain = m_frameworkDelegateChain;
+    if (frameworkDelegateChain == null) {
       return;
     }
-    m_frameworkDelegateChain.Invoke(frameworkEvent);
+    frameworkDelegateChain.Invoke(frameworkEvent);
   }
 
   /// <summary>Invokes the callbacks for all MessageReceivedDelegates that have been registered.</summary>
   public void BroadcastMessageReceivedEvent(MessageReceivedEvent messageReceivedEvent) {
-    if (m_messageReceivedDelegateChain == null) {
+    MessageReceivedDelegate messageReceivedDelegateChain = m_messageReceivedDelegateChain;
+    if (messageReceivedDelegateChain == null) {
       return;
     }
-    m_messageReceivedDelegateChain.Invoke(messageReceivedEvent);
+    messageReceivedDelegateChain.Invoke(messageReceivedEvent);
   }
 
   /// <summary>Invokes the callbacks for all UserDelegates that have been registered.</summary>
   public void BroadcastUserEvent(UserEvent userEvent) {
-    if (m_userDelegateChain == null) {
+    UserDelegate userDelegateChain = m_userDelegateChain;
+    if (userDelegateChain == null) {
       return;
     }
-    m_userDelegateChain.Invoke(userEvent);
+    userDelegateChain.Invoke(userEvent);
   }
 
   /// <summary>

@@ -18,7 +18,7 @@ public class EventTests
     public void ToStringJoinsTypeConnectionIdAndSubClass()
     {
         var errorEvent = new ErrorEvent { Connection = 7, Id = 3, SubClass = 1 };
-        Assert.Equal("ErrorEvent 7:31", errorEvent.ToString());
+        Assert.Equal("ErrorEvent 7:3:1", errorEvent.ToString());
     }
 
     [Fact]

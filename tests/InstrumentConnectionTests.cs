@@ -86,15 +86,15 @@ public class InstrumentConnectionTests
         var frames = new List<FrameworkEvent>();
         conn.AddMessageReceivedListener(messages.Add);
         conn.AddFrameworkListener(frames.Add);
-        Assert.True(conn.SendAsync("PING"));
+        Assert.True(conn.SendAsync("PING +1"));
         Assert.True(conn.SendAsync(new byte[] { 0x41, 0x42 }, 0, EIcpMessageType.XDS_DATA));
         Assert.Equal(2, messages.Count);
-        Assert.Equal("PING", Encoding.ASCII.GetString(messages[0].Data));
+        Assert.Equal("PING +1", Encoding.ASCII.GetString(messages[0].Data));
         Assert.Equal(new byte[] { 0x41, 0x42 }, messages[1].Data);
         Assert.Equal(conn.GetConnectionHandle(), messages[0].Connection);
         Assert.Equal("XdsIII", messages[0].ModuleName.TrimEnd('\0'));
         Assert.Equal(new uint[] { 12, 13, 12, 13 }, frames.ConvertAll(e => e.Id));
-        Assert.Equal("PING", Encoding.ASCII.GetString(frames[1].Data));
+        Assert.Equal("PING +1", Encoding.ASCII.GetString(frames[1].Data));
     }
 
     [Fact]
@@ -105,10 +105,10 @@ public class InstrumentConnectionTests
         conn.AddFrameworkListener(frames.Add);
         byte[] byReply = new byte[3];
         uint uiReceived = 0, uiStatus = 9;
-        Assert.True(conn.SendAndReceive("QUERY", byReply, 100, ref uiReceived, ref uiStatus));
+        Assert.True(conn.SendAndReceive("Q+ERY", byReply, 100, ref uiReceived, ref uiStatus));
         Assert.Equal(3u, uiReceived);
         Assert.Equal(0u, uiStatus);
-        Assert.Equal("QUE", Encoding.ASCII.GetString(byReply));
+        Assert.Equal("Q+E", Encoding.ASCII.GetString(byReply));
         Assert.Equal(2, frames.Count);
     }
 
