@@ -307,7 +307,6 @@ namespace AlraLio.XdsIII
         {
             if (m_lConnection == 0L)
             {
-                m_lConnection = 0L;
                 m_lConnection = CreateSerialConnection(strPort, uiBaudRate, eParity, uiBits, eStopBits, bUseCTS, eProtocol);
 
                 if (m_lConnection != 0L)
@@ -399,7 +398,6 @@ namespace AlraLio.XdsIII
                 /* when it is not added to the function signature it  */
                 /* will be ignored.                                   */
                 /*----------------------------------------------------*/
-                m_lConnection = 0L;
                 m_lConnection = CreateSerialConnectionEx(strPort, uiBaudRate, eParity, uiBits, eStopBits, bUseCTS, eProtocol, strPluginName, ref iReturnCode);
                 // Same success rule as the USB variant: a zero handle is a failure.
                 if (m_lConnection == 0L)
@@ -582,12 +580,9 @@ namespace AlraLio.XdsIII
             if (m_lConnection != 0L)
             {
                 byte[] bSendBuffer = System.Text.Encoding.ASCII.GetBytes(strSendBuffer);
-                bool retValue = false;
-
                 // The whole receive buffer length is offered to the native side; the actual reply
                 // size comes back in uiNumBytesReceived, not the array length.
-                retValue = SendAndReceive(m_lConnection, bSendBuffer, (uint)bSendBuffer.Length, byDeviceID, eIcpMessageType, ptrRcvBuffer, (uint)ptrRcvBuffer.Length, uiTimeout, ref uiNumBytesReceived, ref uiStatusCode);
-                return retValue;
+                return SendAndReceive(m_lConnection, bSendBuffer, (uint)bSendBuffer.Length, byDeviceID, eIcpMessageType, ptrRcvBuffer, (uint)ptrRcvBuffer.Length, uiTimeout, ref uiNumBytesReceived, ref uiStatusCode);
             }
             
             return false;
@@ -609,12 +604,9 @@ namespace AlraLio.XdsIII
             if (m_lConnection != 0L)
             {
                 byte[] bSendBuffer = System.Text.Encoding.ASCII.GetBytes(strSendBuffer);
-                bool retValue = false;
-
                 // Delegates to the byte-array overload with device 0x00 and XDS_COMMAND, so the
                 // handle check is repeated there.
-                retValue = SendAndReceive(bSendBuffer, 0x00, EIcpMessageType.XDS_COMMAND, ptrRcvBuffer, uiTimeout, ref uiNumBytesReceived, ref uiStatusCode);
-                return retValue;
+                return SendAndReceive(bSendBuffer, 0x00, EIcpMessageType.XDS_COMMAND, ptrRcvBuffer, uiTimeout, ref uiNumBytesReceived, ref uiStatusCode);
             }
 
             return false;
@@ -647,13 +639,9 @@ namespace AlraLio.XdsIII
         {
             if (m_lConnection != 0L)
             {
-                bool retValue = false;
-                // GetLength(0) on a one-dimensional array equals its Length.
-                retValue = SendAndReceive(m_lConnection, bySendBuffer, (uint)bySendBuffer.GetLength(0),
+                return SendAndReceive(m_lConnection, bySendBuffer, (uint)bySendBuffer.Length,
                     byDeviceID, eIcpMessageType, ptrRcvBuffer, (uint)ptrRcvBuffer.Length,
                     uiTimeout, ref uiNumBytesReceived, ref uiStatusCode);
-
-                return retValue;
             }
 
             return false;
@@ -676,11 +664,8 @@ namespace AlraLio.XdsIII
         {
             if (m_lConnection != 0L)
             {
-                bool retValue = false;
-                retValue = SendAndReceive(bySendBuffer, 0x00, EIcpMessageType.XDS_COMMAND,
+                return SendAndReceive(bySendBuffer, 0x00, EIcpMessageType.XDS_COMMAND,
                     ptrRcvBuffer, uiTimeout, ref uiNumBytesReceived, ref uiStatusCode);
-
-                return retValue;
             }
             return false;
         }
