@@ -12,7 +12,7 @@ namespace AlraLio.XdsIII {
 /// This event indicates a error has occured in the software's ability to handle the commands it is being told via the event descriptors.
 /// No real data will be associated with these event types, but a description will be (if possible).
 /// </summary>
-[System.SerializableAttribute()]
+[System.Serializable]
 public sealed class ErrorEvent : EventStringData {
   /// <summary>Initializes a new instance of the <see cref="ErrorEvent" /> class.</summary>
   public ErrorEvent() {
@@ -24,7 +24,7 @@ public sealed class ErrorEvent : EventStringData {
 /// binary messages used to communicate with the darn hardware. The underlying construction of byte arrays used throughout
 /// this API to pass data back and forth with callbacks and dll objects is in the XdsEvent which is a structure.
 /// </summary>
-[System.SerializableAttribute()]
+[System.Serializable]
 public class Event : System.ICloneable {
   /// <summary>
   /// This is the message version.
@@ -82,7 +82,7 @@ public class Event : System.ICloneable {
   /// <summary>This is a convienence function that ignores the data portion and output the          major parts of the event, to be overloaded with more information in derived classes    </summary>
   public override string ToString() {
     // Connection 7, Id 3 and SubClass 1 on an ErrorEvent give "ErrorEvent 7:3:1".
-    return string.Concat(new object[] { GetType().Name, " ", m_lConnection, ":", m_uiId, ":", m_uiSubClass });
+    return GetType().Name + " " + m_lConnection + ":" + m_uiId + ":" + m_uiSubClass;
   }
 
   /// <summary>This is the message version.   To add a new version, go to the <see cref="M:AlraLio.XdsIII.MessageContainerBase.ConstructChecksum" /> function and follow the procedure</summary>
@@ -170,7 +170,7 @@ public class Event : System.ICloneable {
 /// <summary>
 /// This event class is a specialization of the employment of event object and is used to send any byte arrays back to the customer.
 /// </summary>
-[System.SerializableAttribute()]
+[System.Serializable]
 public class EventByteData : Event {
   /// <summary>
   /// This byte data holds either the information to be sent to the DLL_NAME, or it is the information returned from the dll to be returned back to the user
@@ -276,13 +276,13 @@ public class EventManager {
     m_lConnectionHandle = lConnectionHandle;
     m_Resources = new System.Resources.ResourceManager("AlraLio.XdsIII.Strings", System.Reflection.Assembly.GetAssembly(GetType()));
     m_xdsErrorDelegate = new XdsListenerDelegate(OnError);
-    m_lErrorListenerHandle = RegisterListener(m_lConnectionHandle, EventType.XDSEVENT_ERROR, m_xdsErrorDelegate, 0u, true);
+    m_lErrorListenerHandle = RegisterListener(m_lConnectionHandle, EventType.XDSEVENT_ERROR, m_xdsErrorDelegate, 0, true);
     m_xdsMessageReceivedDelegate = new XdsListenerDelegate(OnMessageReceived);
-    m_lMessageReceivedListenerHandle = RegisterListener(m_lConnectionHandle, EventType.XDSEVENT_MESSAGE_RECEIVED, m_xdsMessageReceivedDelegate, 0u, true);
+    m_lMessageReceivedListenerHandle = RegisterListener(m_lConnectionHandle, EventType.XDSEVENT_MESSAGE_RECEIVED, m_xdsMessageReceivedDelegate, 0, true);
     m_xdsUserDelegate = new XdsListenerDelegate(OnUser);
-    m_lUserListenerHandle = RegisterListener(m_lConnectionHandle, EventType.XDSEVENT_USER, m_xdsUserDelegate, 0u, true);
+    m_lUserListenerHandle = RegisterListener(m_lConnectionHandle, EventType.XDSEVENT_USER, m_xdsUserDelegate, 0, true);
     m_xdsFrameworkDelegate = new XdsListenerDelegate(OnFramework);
-    m_lFrameworkListenerHandle = RegisterListener(m_lConnectionHandle, EventType.XDSEVENT_FRAMEWORK, m_xdsFrameworkDelegate, 0u, true);
+    m_lFrameworkListenerHandle = RegisterListener(m_lConnectionHandle, EventType.XDSEVENT_FRAMEWORK, m_xdsFrameworkDelegate, 0, true);
     // _instance is set only after all four registrations, so if a DllImport call throws (for
     // example, because the native library cannot be loaded), GetInstance keeps returning the
     // previous manager.
@@ -477,7 +477,7 @@ public class EventManager {
     }
     // An error with Id 1011 is stored instead of broadcast. Any other error, whether or not its
     // Description is "8198", is broadcast immediately.
-    if (errorEvent.Id == 1011u) {
+    if (errorEvent.Id == 1011) {
       _heldInvalidSheetLengthError = errorEvent;
     } else if (errorEvent.Description == "8198") {
       BroadcastErrorEvent(errorEvent);
@@ -486,7 +486,7 @@ public class EventManager {
     }
     // The flags are set only after the broadcast, so a handler that reads
     // MeasurementAbortedReceived while handling the "8198" error still sees its earlier value.
-    if (errorEvent.Id == 1011u) {
+    if (errorEvent.Id == 1011) {
       InvalidSheetLengthReceived = true;
     }
     // The match is an exact, case-sensitive string comparison, and a null Description never
@@ -561,7 +561,7 @@ public class EventManager {
 }
 
 /// <summary>This is a specialization of the event data type and at its essence is a string dependent event type</summary>
-[System.SerializableAttribute()]
+[System.Serializable]
 public class EventStringData : Event {
   /// <summary>This member, used in lieu of the EventByteData, mandates a string return value from all listeners, useful for reducing serialization of complex events from the dll to csharp</summary>
   private string m_strData;
