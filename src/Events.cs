@@ -224,10 +224,10 @@ public class EventManager {
   /// These four handles are returned by RegisterListener and are needed by DestroyEvents to
   /// unregister each callback.
   /// </summary>
-  private uint m_lMessageReceivedListenerHandle;
-  private uint m_lErrorListenerHandle;
-  private uint m_lFrameworkListenerHandle;
-  private uint m_lUserListenerHandle;
+  private uint m_uiMessageReceivedListenerHandle;
+  private uint m_uiErrorListenerHandle;
+  private uint m_uiFrameworkListenerHandle;
+  private uint m_uiUserListenerHandle;
   /// <summary>
   /// These four delegate instances are held in fields so the garbage collector cannot collect them
   /// while the driver still holds their function pointers. A delegate passed only as a temporary
@@ -276,13 +276,13 @@ public class EventManager {
     m_lConnectionHandle = lConnectionHandle;
     m_Resources = new System.Resources.ResourceManager("AlraLio.XdsIII.Strings", System.Reflection.Assembly.GetAssembly(GetType()));
     m_xdsErrorDelegate = new XdsListenerDelegate(OnError);
-    m_lErrorListenerHandle = RegisterListener(m_lConnectionHandle, EventType.XDSEVENT_ERROR, m_xdsErrorDelegate, 0, true);
+    m_uiErrorListenerHandle = RegisterListener(m_lConnectionHandle, EventType.XDSEVENT_ERROR, m_xdsErrorDelegate, 0, true);
     m_xdsMessageReceivedDelegate = new XdsListenerDelegate(OnMessageReceived);
-    m_lMessageReceivedListenerHandle = RegisterListener(m_lConnectionHandle, EventType.XDSEVENT_MESSAGE_RECEIVED, m_xdsMessageReceivedDelegate, 0, true);
+    m_uiMessageReceivedListenerHandle = RegisterListener(m_lConnectionHandle, EventType.XDSEVENT_MESSAGE_RECEIVED, m_xdsMessageReceivedDelegate, 0, true);
     m_xdsUserDelegate = new XdsListenerDelegate(OnUser);
-    m_lUserListenerHandle = RegisterListener(m_lConnectionHandle, EventType.XDSEVENT_USER, m_xdsUserDelegate, 0, true);
+    m_uiUserListenerHandle = RegisterListener(m_lConnectionHandle, EventType.XDSEVENT_USER, m_xdsUserDelegate, 0, true);
     m_xdsFrameworkDelegate = new XdsListenerDelegate(OnFramework);
-    m_lFrameworkListenerHandle = RegisterListener(m_lConnectionHandle, EventType.XDSEVENT_FRAMEWORK, m_xdsFrameworkDelegate, 0, true);
+    m_uiFrameworkListenerHandle = RegisterListener(m_lConnectionHandle, EventType.XDSEVENT_FRAMEWORK, m_xdsFrameworkDelegate, 0, true);
     // _instance is set only after all four registrations, so if a DllImport call throws (for
     // example, because the native library cannot be loaded), GetInstance keeps returning the
     // previous manager.
@@ -293,10 +293,10 @@ public class EventManager {
   public void DestroyEvents() {
     // DestroyEvents uses the same connection handle and the four handles saved by the constructor.
     // Calling it twice sends the same handles to the driver again.
-    UnregisterListener(m_lConnectionHandle, m_lErrorListenerHandle);
-    UnregisterListener(m_lConnectionHandle, m_lMessageReceivedListenerHandle);
-    UnregisterListener(m_lConnectionHandle, m_lFrameworkListenerHandle);
-    UnregisterListener(m_lConnectionHandle, m_lUserListenerHandle);
+    UnregisterListener(m_lConnectionHandle, m_uiErrorListenerHandle);
+    UnregisterListener(m_lConnectionHandle, m_uiMessageReceivedListenerHandle);
+    UnregisterListener(m_lConnectionHandle, m_uiFrameworkListenerHandle);
+    UnregisterListener(m_lConnectionHandle, m_uiUserListenerHandle);
     // Clearing the chains makes any event still delivered afterwards reach nobody, because the
     // Broadcast methods return early on a null chain.
     m_errorDelegateChain = null;
