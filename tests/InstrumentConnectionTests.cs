@@ -93,7 +93,7 @@ public class InstrumentConnectionTests
         Assert.Equal(new byte[] { 0x41, 0x42 }, messages[1].Data);
         Assert.Equal(conn.GetConnectionHandle(), messages[0].Connection);
         Assert.Equal("XdsIII", messages[0].ModuleName.TrimEnd('\0'));
-        Assert.Equal(new uint[] { 12, 13, 12, 13 }, frames.ConvertAll(e => e.Id));
+        Assert.Equal(new uint[] { FrameworkEvent.ID_FRAMEWORK_RAW_SEND, FrameworkEvent.ID_FRAMEWORK_RAW_RECEIVE, FrameworkEvent.ID_FRAMEWORK_RAW_SEND, FrameworkEvent.ID_FRAMEWORK_RAW_RECEIVE }, frames.ConvertAll(e => e.Id));
         Assert.Equal("PING +1", Encoding.ASCII.GetString(frames[1].Data));
     }
 
